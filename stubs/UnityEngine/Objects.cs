@@ -305,6 +305,9 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<(Object target, float due)> pendingDestroys = new List<(Object, float)>();
 
+        // Every live object of the scene, for the host to inspect.
+        public static IEnumerable<GameObject> Objects => objects.ToArray();
+
         public static void RunFrame(float deltaTime)
         {
             Application.isPlaying = true;

@@ -12,17 +12,15 @@ namespace UnityEngine.InputSystem
         public void Press() => pressedFrame = Time.frameCount + 1;
     }
 
-    public class DpadControl
+    // A two-axis control read as its left and right directions.
+    public class Vector2Control
     {
         public ButtonControl left { get; } = new ButtonControl();
         public ButtonControl right { get; } = new ButtonControl();
     }
 
-    public class StickControl
-    {
-        public ButtonControl left { get; } = new ButtonControl();
-        public ButtonControl right { get; } = new ButtonControl();
-    }
+    public class DpadControl : Vector2Control { }
+    public class StickControl : Vector2Control { }
 
     public class Keyboard
     {

@@ -14,8 +14,9 @@ public class RuleTests : SceneTest
         NetworkManager.CurrentGameState = "PLAYING";
         ServerPlayer dead = Player("dead", 1, 5f, 0f);
         dead.alive = false;
-        ServerPlayer last = Player("last", 3, -80f, 0f);
-        NetworkManager.ServerPlayers = new[] { Player("me", 0, 0f, 0f), dead, Player("first", 2, 10f, 0f), last };
+        ServerPlayer middle = Player("middle", 3, 50f, 0f);
+        ServerPlayer last = Player("last", 4, -80f, 0f);
+        NetworkManager.ServerPlayers = new[] { Player("me", 0, 0f, 0f), last, dead, Player("first", 2, 10f, 0f), middle };
         PlayerMovement.LocalAlive = false;
         Run(140);
         Assert.True(CameraLooksAt(Opponent("first")));
@@ -27,6 +28,7 @@ public class RuleTests : SceneTest
         Run(1);
         Assert.True(CameraLooksAt(Opponent("first")));
 
+        middle.alive = false;
         last.alive = false;
         AudioSource.Played.Clear();
         Keyboard.current.aKey.Press();

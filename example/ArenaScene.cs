@@ -3,6 +3,7 @@
  * network state object, the opponent manager with its bike prefab and trail material, the local
  * bike and the chase camera, all from the project's own components, then loads the saved UI volume.
  */
+using System.Linq;
 using UnityEngine;
 
 // The scene the game's scripts run in, as the editor would have laid it out.
@@ -60,4 +61,8 @@ public class ArenaScene
         LocalBike.transform.position = new Vector3(pos.x, 0.5f, pos.y);
         LocalBike.transform.rotation = Quaternion.Euler(0f, Mathf.Atan2(dir.x, dir.y) * Mathf.Rad2Deg, 0f);
     }
+
+    // A transform's children in order, for the host to inspect what the scripts built.
+    public static Transform[] Children(Transform parent) =>
+        Enumerable.Range(0, parent.childCount).Select(parent.GetChild).ToArray();
 }

@@ -119,7 +119,7 @@ public static class Program
         Console.WriteLine($"  camera {cam.position} yaw {cam.eulerAngles.y:F1} fov {scene.Camera.fieldOfView:F1} " +
                           $"near {scene.Camera.nearClipPlane:F2}, own bike {(scene.LocalBike.GetComponent<Renderer>().enabled ? "shown" : "hidden")}");
         if (number == 1)
-            foreach (Transform wall in scene.Arena.transform.children())
+            foreach (Transform wall in ArenaScene.Children(scene.Arena.transform))
                 Console.WriteLine($"  wall at {wall.position} yaw {wall.eulerAngles.y:F0} colour " +
                                   wall.GetComponent<Renderer>().sharedMaterial.GetColor("_BaseColor"));
         foreach (string id in seen)
@@ -132,8 +132,8 @@ public static class Program
                 continue;
             }
             GameObject trail = GameObject.Find("Trail_" + id);
-            int segments = trail == null ? 0 : trail.transform.children().Count(s => s.gameObject.activeSelf);
-            Material trailMaterial = trail?.transform.children().FirstOrDefault()?.GetComponent<Renderer>().sharedMaterial;
+            int segments = trail == null ? 0 : ArenaScene.Children(trail.transform).Count(s => s.gameObject.activeSelf);
+            Material trailMaterial = (trail == null ? null : ArenaScene.Children(trail.transform).FirstOrDefault())?.GetComponent<Renderer>().sharedMaterial;
             Console.WriteLine($"  opponent {id}: at {bike.position} yaw {bike.eulerAngles.y:F1} " +
                               $"{(body.enabled ? "shown" : "hidden")} colour {BikeColor.HighlightMaterial(body).color} " +
                               $"hum {bike.GetComponent<AudioSource>().volume:F2} trail {segments} segments" +
@@ -141,7 +141,7 @@ public static class Program
         }
         int burst = EngineLoop.Objects.Where(o => o.name == "CrashBurst").Sum(o => o.GetComponent<ParticleSystem>().particleCount);
         ParticleSystem shatter = GameObject.Find("TrailShatter")?.GetComponent<ParticleSystem>();
-        ParticleSystem sparks = scene.LocalBike.transform.children().First().GetComponent<ParticleSystem>();
+        ParticleSystem sparks = scene.LocalBike.transform.GetChild(0).GetComponent<ParticleSystem>();
         Console.WriteLine($"  crash burst shards {burst}, shatter shards {shatter?.particleCount ?? 0}, " +
                           $"sparks rate {sparks.emission.rateOverTime.constant:F0} alive {sparks.particleCount}, " +
                           $"bike roll {scene.LocalBike.transform.eulerAngles.z:F2}, listener volume {AudioListener.volume:F2}");
@@ -149,11 +149,5 @@ public static class Program
             .Select(g => $"{g.Key}@{g.First().clip.frequency} x{g.Count()}"));
         AudioSource.Played.Clear();
         Console.WriteLine("  sounds: " + (sounds.Length == 0 ? "none" : sounds));
-    }
-
-    static IEnumerable<Transform> children(this Transform parent)
-    {
-        for (int i = 0; i < parent.childCount; i++)
-            yield return parent.GetChild(i);
     }
 }

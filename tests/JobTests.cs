@@ -10,7 +10,7 @@ public class JobTests : SceneTest
     public void ArenaWallsStandAtTheEdgesFacingTheCentreInTheFloorColour()
     {
         Run(1);
-        Transform[] walls = Children(Scene.Arena.transform);
+        Transform[] walls = ArenaScene.Children(Scene.Arena.transform);
         Color floor = Scene.Arena.GetComponent<GridTextureGenerator>().backgroundColor;
         Assert.Equal(4, walls.Select(w => w.position).Distinct().Count());
         foreach (Transform wall in walls)
@@ -144,7 +144,7 @@ public class JobTests : SceneTest
         Assert.True(hum.loop && hum.isPlaying && hum.spatialBlend == 1f);
         Assert.Equal(Red, BikeColor.HighlightMaterial(bike.GetComponent<Renderer>()).color);
 
-        Transform[] segments = Children(GameObject.Find("Trail_red").transform);
+        Transform[] segments = ArenaScene.Children(GameObject.Find("Trail_red").transform);
         Assert.Equal(2, segments.Length);
         Near(new Vector3(0f, 0.5f, -5f), segments[0].position);
         Near(new Vector3(0.1f, 1f, 10f), segments[0].localScale);

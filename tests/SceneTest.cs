@@ -38,9 +38,6 @@ public abstract class SceneTest
     protected static ServerPlayer Player(string id, int slot, float x, float z, params Vector2[] corners) =>
         new ServerPlayer { id = id, alive = true, slot = slot, pos = new Vector2(x, z), dir = new Vector2(0f, 1f), corners = corners };
 
-    protected static Transform[] Children(Transform parent) =>
-        Enumerable.Range(0, parent.childCount).Select(parent.GetChild).ToArray();
-
     protected static int ShatterCount() => GameObject.Find("TrailShatter")?.GetComponent<ParticleSystem>().particleCount ?? 0;
 
     protected static string[] PlayedClips() => AudioSource.Played.Select(p => p.clip.name).ToArray();

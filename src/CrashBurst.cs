@@ -169,6 +169,8 @@ public static class CrashBurst
             shardMaterial.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             shardMaterial.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
             shardRenderer.material = shardMaterial;
+            // Goes with the burst object, so no material is left behind per crash.
+            Object.Destroy(shardMaterial, 4f);
         }
         shardRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 

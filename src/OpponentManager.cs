@@ -203,6 +203,8 @@ public class OpponentManager : MonoBehaviour
     private OpponentView SpawnOpponent(ServerPlayer p)
     {
         GameObject bike = Instantiate(opponentPrefab);
+        // Placed at the server position, so a player first seen dead crashes and is framed there.
+        bike.transform.position = new Vector3(p.pos.x, 0.5f, p.pos.y);
         Renderer renderer = bike.GetComponent<Renderer>();
         bike.AddComponent<OpponentHum>().SetIdentity(p.id, p.slot);
         // trailMaterial is a fresh copy, so tinting it changes neither the asset nor other
@@ -332,6 +334,10 @@ public class OpponentManager : MonoBehaviour
             // Destroying trailRoot also removes every pooled segment parented under it.
             Destroy(view.trailRoot);
             Destroy(view.bike);
+            // The trail copy and the bike's material instances belong to this view alone.
+            Destroy(view.trailMaterial);
+            foreach (Material m in view.renderer.sharedMaterials)
+                Destroy(m);
             opponents.Remove(id);
         }
     }

@@ -38,8 +38,7 @@ public static class CrashBurst
         planes[0] = MakePlane(root, new Vector3(0f, 0f, 0f), new Vector3(0f, 0f, 0f));
         // Walls: each plane is rotated so its up points at the arena centre.
         planes[1] = MakePlane(root, new Vector3(0f, 0f, -ArenaHalfSize), new Vector3(90f, 0f, 0f));
-        planes[2] = MakePlane(root, new Vector3(0f, 0f, ArenaHalfSize), new Vector3(-90f, 0f, 0f
-        ));
+        planes[2] = MakePlane(root, new Vector3(0f, 0f, ArenaHalfSize), new Vector3(-90f, 0f, 0f));
         planes[3] = MakePlane(root, new Vector3(-ArenaHalfSize, 0f, 0f), new Vector3(0f, 0f, -90f));
         planes[4] = MakePlane(root, new Vector3(ArenaHalfSize, 0f, 0f), new Vector3(0f, 0f, 90f));
 

@@ -115,7 +115,7 @@ public class OpponentManager : MonoBehaviour
                 // Re-applies the last synced colour after the blend-mode change; skipped while no
                 // colour has arrived yet.
                 if (view.appliedColor != -1)
-                    BikeColor.Tint(view.trailMaterial, BikeColor.FromInt(view.appliedColor), 4f);
+                    BikeColor.Tint(view.trailMaterial, BikeColor.FromInt(view.appliedColor), BikeColor.GlowIntensity);
                 view.cornerCount = -1; // force a layout refresh at the new wall height
             }
 
@@ -125,8 +125,8 @@ public class OpponentManager : MonoBehaviour
             {
                 view.appliedColor = p.color;
                 Color bodyColor = BikeColor.FromInt(p.color);
-                if (!view.isDead) BikeColor.Tint(view.bikeMaterial, bodyColor, 4f);
-                BikeColor.Tint(view.trailMaterial, bodyColor, 4f);
+                if (!view.isDead) BikeColor.Tint(view.bikeMaterial, bodyColor, BikeColor.GlowIntensity);
+                BikeColor.Tint(view.trailMaterial, bodyColor, BikeColor.GlowIntensity);
             }
 
             // Death transition, handled once: isDead stays set until the server reports the player
@@ -152,7 +152,7 @@ public class OpponentManager : MonoBehaviour
                 view.isDead = false;
                 view.renderer.enabled = true;
                 if (view.appliedColor != -1)
-                    BikeColor.Tint(view.bikeMaterial, BikeColor.FromInt(view.appliedColor), 4f);
+                    BikeColor.Tint(view.bikeMaterial, BikeColor.FromInt(view.appliedColor), BikeColor.GlowIntensity);
             }
 
             // Dead bikes are not moved, but the trail is still updated so its final run ends at
@@ -271,8 +271,8 @@ public class OpponentManager : MonoBehaviour
             float len = Mathf.Max(0f, Vector3.Dot(view.bike.transform.position - start, dir));
             end = start + dir * len;
             // The end is clamped to the square from -150 to 150 on x and z.
-            end.x = Mathf.Clamp(end.x, -150f, 150f);
-            end.z = Mathf.Clamp(end.z, -150f, 150f);
+            end.x = Mathf.Clamp(end.x, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
+            end.z = Mathf.Clamp(end.z, -CrashBurst.ArenaHalfSize, CrashBurst.ArenaHalfSize);
             end.y = half;
         }
         LayoutSegment(GetSegment(view, n - 1), start, end, view.trailHeight);

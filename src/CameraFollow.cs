@@ -238,7 +238,7 @@ public class CameraFollow : MonoBehaviour
     void UpdateSpectateState(string state)
     {
         // True only when NetworkManager reports this client as a spectator.
-        bool online = NetworkManager.Instance != null && NetworkManager.Instance.isSpectator;
+        bool spectatorClient = NetworkManager.Instance != null && NetworkManager.Instance.isSpectator;
         bool alive = PlayerMovement.LocalAlive;
 
         // Records the death time only on the alive-to-dead edge, so spectateDelay counts from the
@@ -252,12 +252,12 @@ public class CameraFollow : MonoBehaviour
             }
         }
 
-        bool active = state == "COUNTDOWN" || state == "PLAYING";
+        bool race = state == "COUNTDOWN" || state == "PLAYING";
 
-        if (online)
+        if (spectatorClient)
         {
             // A spectator client follows other bikes through countdown, play and game over.
-            spectateActive = active || state == "GAME_OVER";
+            spectateActive = race || state == "GAME_OVER";
         }
         else
         {
@@ -275,7 +275,7 @@ public class CameraFollow : MonoBehaviour
         }
 
         // Cycling between bikes is only allowed while a race is counting down or running.
-        if (spectateActive && active)
+        if (spectateActive && race)
         {
             HandleCycleInput();
         }
@@ -285,13 +285,13 @@ public class CameraFollow : MonoBehaviour
     {
         Keyboard kb = Keyboard.current;
         Gamepad gp = Gamepad.current;
-        bool forward = (kb != null && (kb.aKey.wasPressedThisFrame || kb.leftArrowKey.wasPressedThisFrame))
+        bool left = (kb != null && (kb.aKey.wasPressedThisFrame || kb.leftArrowKey.wasPressedThisFrame))
                     || (gp != null && (gp.dpad.left.wasPressedThisFrame || gp.leftStick.left.wasPressedThisFrame));
-        bool backward = (kb != null && (kb.dKey.wasPressedThisFrame || kb.rightArrowKey.wasPressedThisFrame))
+        bool right = (kb != null && (kb.dKey.wasPressedThisFrame || kb.rightArrowKey.wasPressedThisFrame))
                      || (gp != null && (gp.dpad.right.wasPressedThisFrame || gp.leftStick.right.wasPressedThisFrame));
         // The left keys step -1 and the right keys +1; if both are pressed in the same frame,
         // right wins.
-        int step = backward ? 1 : (forward ? -1 : 0);
+        int step = right ? 1 : (left ? -1 : 0);
         if (step == 0)
         {
             return;

@@ -61,13 +61,13 @@ public class SlipstreamEffects : MonoBehaviour {
         float intensity = PlayerMovement.BoostIntensity;
         // The 0.02 floor stops a near-zero trailing intensity from leaving a barely visible wobble
         // and a trickle of sparks; any state other than PLAYING zeroes both effects.
-        bool playing = intensity > 0.02f && NetworkManager.CurrentGameState == "PLAYING";
+        bool boosting = intensity > 0.02f && NetworkManager.CurrentGameState == "PLAYING";
 
         // Wobble reads as a turbulent FLOW rather than a sine — two noise
         // bands, scaled by intensity so it settles flat the instant the
         // boost ends.
         float wobble = 0f;
-        if (playing) {
+        if (boosting) {
             // Each band maps Perlin's 0..1 into -1..1, and the fixed second coordinates keep the
             // two bands on separate noise rows. Example: coarse 0.5, fine -1, wobbleDegrees 7 and
             // intensity 1 give (0.35 - 0.3) * 7 = 0.35 degrees.
@@ -80,7 +80,7 @@ public class SlipstreamEffects : MonoBehaviour {
         transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y, wobble);
 
         // Sparks on the wall side — only while boosting.
-        float side = playing ? FindWallSide() : 0f;
+        float side = boosting ? FindWallSide() : 0f;
         ParticleSystem.EmissionModule emission = sparks.emission;
         if (side != 0f) {
             // The rate never drops below 30 percent of the maximum while a wall is found. At
@@ -115,17 +115,17 @@ public class SlipstreamEffects : MonoBehaviour {
             if (p.corners == null || p.corners.Length == 0) continue;
             // The trail runs from corners[0], through each corner, to the head —
             // so every adjacent pair (corners plus head) is one segment to test.
-            for (int i = 0; i <= p.corners.Length - 1; i++) {
-                float ax = p.corners[i].x, ey = p.corners[i].y;
+            for (int i = 0; i < p.corners.Length; i++) {
+                float sx = p.corners[i].x, sz = p.corners[i].y;
                 float ex = (i < p.corners.Length - 1) ? p.corners[i + 1].x : p.pos.x;
                 float ez = (i < p.corners.Length - 1) ? p.corners[i + 1].y : p.pos.y;
                 // Parallel to our travel line: same Z for an X heading, same X for Z.
-                bool parallelToMe = (Mathf.Abs(ey - ez) < 0.001f) == forwardIsX;
+                bool parallelToMe = (Mathf.Abs(sz - ez) < 0.001f) == forwardIsX;
                 if (!parallelToMe)
                     continue;
                 // Coordinates of this segment: what line it sits on, and its span along us.
-                float wallLine = forwardIsX ? ey : ax;
-                float spanStart = forwardIsX ? ax : ey;
+                float wallLine = forwardIsX ? sz : sx;
+                float spanStart = forwardIsX ? sx : sz;
                 float spanEnd = forwardIsX ? ex : ez;
                 // The wall only counts for as far as it actually extends.
                 if (along < Mathf.Min(spanStart, spanEnd) - 0.5f || along > Mathf.Max(spanStart, spanEnd) + 0.5f)
@@ -254,7 +254,7 @@ public class SlipstreamEffects : MonoBehaviour {
                 float dy = (y - mid) / mid;
                 float v = Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy));
                 v *= v; // soft falloff to the edge
-                px[y * 64 + x] = (Color32)new Color(1f, 1f, 1f, v);
+                px[y * 64 + x] = new Color(1f, 1f, 1f, v);
             }
         }
         tex.SetPixels32(px);

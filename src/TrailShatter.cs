@@ -88,9 +88,9 @@ public static class TrailShatter {
         collision.enabled = true;
         collision.type = ParticleSystemCollisionType.Planes;
         // Each transform CrashBurst returns fills one collision plane slot, in order.
-        Transform[] cols = CrashBurst.GetPlanes();
-        for (int i = 0; i < cols.Length; i++)
-            collision.SetPlane(i, cols[i]);
+        Transform[] planes = CrashBurst.GetPlanes();
+        for (int i = 0; i < planes.Length; i++)
+            collision.SetPlane(i, planes[i]);
         // A small rebound plus heavy damping on every hit makes shards settle within a few
         // bounces.
         collision.bounce = 0.2f;

@@ -1,10 +1,10 @@
-// One test for each job of the design, through the scene the example builds.
+// One test for each thing the client does, through the scene the example builds.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-public class JobTests : SceneTest
+public class FeatureTests : SceneTest
 {
     [Fact]
     public void ArenaWallsStandAtTheEdgesFacingTheCentreInTheFloorColour()
